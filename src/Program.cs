@@ -30,7 +30,7 @@ static class Program
             {
                 // The when-clause consumes the next argument with ++i before parsing. If the value
                 // is missing, the option falls through to default and is added as a file. If the
-                // parse fails, the value has already been skipped.
+                // parse fails, the value itself falls through to default and is added as a file.
                 case "--soft" when i + 1 < args.Length && double.TryParse(args[++i],
                         NumberStyles.Float, CultureInfo.InvariantCulture, out var s): softSeconds = s; break;
                 case "--keep-audio": keepAudio = true; break;
@@ -101,7 +101,7 @@ static class Program
                 if (parts.Length == 2 && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var n)
                         && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && d > 0)
                     fps = n / d;
-                else double.TryParse(rfr, NumberStyles.Float, CultureInfo.InvariantCulture, out fps);
+                else if (double.TryParse(rfr, NumberStyles.Float, CultureInfo.InvariantCulture, out var f)) fps = f;
             }
             // If the container has no duration, the estimate uses frames / fps.
             double dur = info.TryGetValue("duration", out var durStr) &&
@@ -112,6 +112,7 @@ static class Program
             // --- Filtergraph ---
             string revChain = $"[b]reverse,trim=start_frame=1:end_frame={frames - 1},setpts=PTS-STARTPTS[r]";
             string join;
+            string audioJoin = "concat=n=2:v=0:a=1";
             double newDur;
             if (softSeconds > 0)
             {
@@ -120,6 +121,7 @@ static class Program
                 string offset = (dur - softSeconds).ToString("0.###", CultureInfo.InvariantCulture);
                 string fade = softSeconds.ToString("0.###", CultureInfo.InvariantCulture);
                 join = $"[a][r]xfade=transition=fade:duration={fade}:offset={offset}[vout]";
+                audioJoin = $"acrossfade=d={fade}";
                 // The crossfade overlaps both halves, so its length counts only once. For example,
                 // 4 s and 0.3 s give 7.7 s.
                 newDur = dur * 2 - softSeconds;
@@ -138,8 +140,11 @@ static class Program
             string audioArgs = "-an";
             if (keepAudio)
             {
-                // Ton wird als Tonmischung einfach komplett nochmal rueckwaerts angehaengt
-                graph += ";[0:a]asplit[aa][ab];[ab]areverse[ar];[aa][ar]concat=n=2:v=0:a=1[aout]";
+                // Ton wird wie das Bild rueckwaerts angehaengt (ohne ersten und letzten Frame) und
+                // bei weicher Umkehr ebenso ueberblendet, damit er synchron bleibt
+                string innerStart = (1 / fps).ToString("0.######", CultureInfo.InvariantCulture);
+                string innerEnd = ((frames - 1) / fps).ToString("0.######", CultureInfo.InvariantCulture);
+                graph += $";[0:a]asplit[aa][ab];[ab]atrim=start={innerStart}:end={innerEnd},areverse,asetpts=PTS-STARTPTS[ar];[aa][ar]{audioJoin}[aout]";
                 audioArgs = "-map \"[aout]\" -c:a aac -b:a 160k";
             }
 

@@ -97,14 +97,16 @@ public class PingPongTests : IDisposable
         Assert.InRange(Frames(Loop(a)), 1, 2 * Frames(a) - 3);
     }
 
-    [Fact]
-    public void KeepAudio_AppendsReversedSound()
+    [Theory]
+    [InlineData("--keep-audio")]
+    [InlineData("--soft 0.3 --keep-audio")]
+    public void KeepAudio_AppendsReversedSoundInSync(string options)
     {
         string a = Video("a.mp4", Clip + " -f lavfi -i sine=d=1");
-        Assert.Equal(0, PingPong(true, "--keep-audio", a).Code);
-        double Sound(string file) => double.Parse(Probe(file, "-select_streams a:0 -show_entries stream=duration"),
+        Assert.Equal(0, PingPong(true, [.. options.Split(' '), a]).Code);
+        double Length(string stream) => double.Parse(Probe(Loop(a), $"-select_streams {stream} -show_entries stream=duration"),
             System.Globalization.CultureInfo.InvariantCulture);
-        Assert.InRange(Sound(Loop(a)), 2 * Sound(a) - 0.1, 2 * Sound(a) + 0.1);
+        Assert.InRange(Length("a:0") - Length("v:0"), -0.05, 0.05);
     }
 
     [Fact]
