@@ -79,10 +79,10 @@ static class Program
             var probe = Run(ffprobe, "-v error -select_streams v:0 -count_packets -show_entries " +
                 "stream=r_frame_rate,nb_read_packets:format=duration -of default=noprint_wrappers=1 " +
                 $"\"{src.FullName}\"", capture: true);
-            if (probe.Item1 != 0) { Err("ffprobe konnte die Datei nicht lesen."); failed++; continue; }
+            if (probe.ExitCode != 0) { Err("ffprobe konnte die Datei nicht lesen."); failed++; continue; }
             // ffprobe prints key=value lines. Split('=', 2) keeps any '=' inside a value, and
             // ToDictionary throws if a key appears twice.
-            var info = probe.Item2.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            var info = probe.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries)
                 .Select(l => l.Trim().Split('=', 2)).Where(p => p.Length == 2)
                 .ToDictionary(p => p[0], p => p[1]);
             // At least 3 frames are needed so that the trimmed reverse part still has at least one
@@ -156,7 +156,7 @@ static class Program
                 $"-filter_complex \"{graph}\" -map \"[vout]\" {audioArgs} " +
                 $"-c:v libx264 -pix_fmt yuv420p -crf {crf} -preset medium -movflags +faststart \"{output}\"");
             Console.WriteLine();
-            if (enc.Item1 != 0) { Err($"ffmpeg ist fehlgeschlagen (Exit-Code {enc.Item1})."); failed++; continue; }
+            if (enc.ExitCode != 0) { Err($"ffmpeg ist fehlgeschlagen (Exit-Code {enc.ExitCode})."); failed++; continue; }
             Ok("Fertig: " + output);
         }
 
@@ -227,7 +227,7 @@ static class Program
     }
 
     /// <summary>Startet ein Programm; bei capture=true wird die Ausgabe zurueckgegeben.</summary>
-    internal static (int, string) Run(string exe, string arguments, bool capture = false)
+    internal static (int ExitCode, string Output) Run(string exe, string arguments, bool capture = false)
     {
         var psi = new ProcessStartInfo(exe, arguments)
         {
